@@ -8,7 +8,7 @@ using System.Linq.Expressions;
 
 namespace ZALVATIA.UI.Blazor.Radzen.Common.Components
 {
-    public partial class NumPad
+    public partial class NumPad : IDisposable
     {
         [Inject]
         private DialogService? _dialogService { get; set; }
@@ -28,7 +28,7 @@ namespace ZALVATIA.UI.Blazor.Radzen.Common.Components
         [Parameter]
         public bool Visible { get; set; }
         [Parameter]
-        public bool AlphaEnabled { get; set; }
+        public bool AlphaEnabled { get => _alphaEnabled; set => _alphaEnabled = value; }
         [Parameter]
         public string Value { get; set; }
         [Parameter]
@@ -43,8 +43,8 @@ namespace ZALVATIA.UI.Blazor.Radzen.Common.Components
         private Type? Type { get; set; }
 
         /// <summary>
-        /// Static, so each key forwarded from the browser reaches every NumPad that subscribed, not
-        /// just the one in the open dialog.
+        /// Static, so each key forwarded from the browser reaches every NumPad that subscribed; a pad
+        /// unsubscribes when it is disposed, so pads of closed dialogs take no keys.
         /// </summary>
         public static event Action<KeyboardEventArgs> OnKeyDownEvent;
 
@@ -55,7 +55,7 @@ namespace ZALVATIA.UI.Blazor.Radzen.Common.Components
                 if (KeydownAbilitato)
                 {
                     // Adds the window keydown listener from the markup script, which forwards only
-                    // Backspace, Enter, '.', ',', letters and digits to OnJSKeydown.
+                    // Backspace, Enter, Escape, '.', ',', letters and digits to OnJSKeydown.
                     await _jsRuntime.InvokeVoidAsync("abilitaKeyDown");
                     OnKeyDownEvent += OnKeydown;
                 }
@@ -177,6 +177,11 @@ namespace ZALVATIA.UI.Blazor.Radzen.Common.Components
                 _lastKeyDown = DateTime.Now;
             }
 
+        }
+
+        public void Dispose()
+        {
+            OnKeyDownEvent -= OnKeydown;
         }
 
         /// <summary>
