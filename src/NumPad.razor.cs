@@ -76,7 +76,7 @@ namespace ZALVATIA.UI.Blazor.Radzen.Common.Components
             // filters keys by T and subscribes to keyboard input.
             Type = typeof(T);
 
-            string _value_string = value.ToString();
+            string _value_string = value?.ToString();
 
             KeydownAbilitato = true;
 
@@ -113,12 +113,17 @@ namespace ZALVATIA.UI.Blazor.Radzen.Common.Components
 
             if (await _dialogService.OpenAsync("Logistica multipla", multiContent, new DialogOptions() { ShowTitle = false, Style = "min-height:auto;min-width:auto;width:auto", CloseDialogOnEsc = false }))
             {
-                // Conversion follows the current culture, so the decimal separator depends on it;
-                // an empty or unparsable string throws.
-                _value = (T)Convert.ChangeType(_value_string, typeof(T));
+                // Conversion follows the current culture, so the decimal separator depends on it.
+                try
+                {
+                    _value = (T)Convert.ChangeType(_value_string, typeof(T));
+                }
+                catch (Exception ex) when (ex is FormatException or OverflowException)
+                {
+                }
             }
 
-            // Cancelling returns the value that was passed in.
+            // Cancelling, or confirming an empty or unparsable string, returns the value that was passed in.
             return _value;
         }
 

@@ -98,6 +98,11 @@ public class NumPadTests : BunitContext
         dialog.WaitForElement("input");
         Press(dialog, "9", "ANNULLA");
         Assert.Equal(1.5m, await picked);
+
+        picked = pad.InvokeAsync(() => pad.Instance.PickUpValueAsync(1.5m));
+        dialog.WaitForElement("input");
+        Press(dialog, "<-", "<-", "<-", "CONFERMA");
+        Assert.Equal(1.5m, await picked);
     }
 
     [Fact]
@@ -110,6 +115,11 @@ public class NumPadTests : BunitContext
         dialog.WaitForElement("input");
         Press(dialog, "ABC", "Z", "-", ".", "CONFERMA");
         Assert.Equal("1Z-.", await text);
+
+        text = pad.InvokeAsync(() => pad.Instance.PickUpValueAsync<string?>(null));
+        dialog.WaitForElement("input");
+        Press(dialog, "ABC", "Z", "CONFERMA");
+        Assert.Equal("Z", await text);
 
         var number = pad.InvokeAsync(() => pad.Instance.PickUpValueAsync(7m));
         dialog.WaitForElement("input");
