@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Radzen;
 using Radzen.Blazor;
-using System.Collections;
 using System.Linq.Expressions;
 
 namespace ZALVATIA.UI.Blazor.Radzen.Common.Components
